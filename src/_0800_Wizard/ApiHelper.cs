@@ -20,8 +20,11 @@ namespace _0800_Wizard
         // 0800 Wizard App ID
         private const string APIAppID = "YOUR_APP_ID";
 
-        // Production URL
-        private const string APIURL = "https://api.service.example/API/";
+        // Production URL, unless the WIZARD_API_URL setting points elsewhere
+        private static string APIURL
+        {
+            get { return Environment.GetEnvironmentVariable("WIZARD_API_URL") ?? "https://api.service.example/API/"; }
+        }
 
         // returns if the current build is against staging server
         public static bool IsStag() { return APIURL.Contains("_stag"); }
@@ -76,6 +79,7 @@ namespace _0800_Wizard
         public void GetResponse(ApiResponse response)
         {
             this.Response = response;
+            this.MainDetails = response.Details;
 
             string URLstring = this.BuildUrlstring();
             Uri serverUri = new Uri(URLstring, UriKind.Absolute);
@@ -240,6 +244,7 @@ namespace _0800_Wizard
                 this.MainDetails.Add("status", "ERROR");
                 this.MainDetails.Add("error", ex.Message);
                 this.MainDetails.Add("code", "WEBERR");
+                this.Response.IsFinished = true;
                 return;
             }
 

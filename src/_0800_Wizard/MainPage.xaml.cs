@@ -368,6 +368,16 @@ namespace _0800_Wizard
 
         private void CopyOrPaste(object sender, MouseButtonEventArgs e)
         {
+            // A dialled number is copied; on an empty display the clipboard's digits are pasted
+            if (0 < NumberDisplay.Text.Length)
+            {
+                Clipboard.SetText(NumberDisplay.Text);
+            }
+            else if (Clipboard.ContainsText())
+            {
+                String digits = Regex.Replace(Clipboard.GetText(), "[^0-9]", String.Empty);
+                NumberDisplay.Text = 11 < digits.Length ? digits.Substring(0, 11) : digits;
+            }
         }
     }
 }

@@ -51,8 +51,7 @@ namespace _0800_Wizard.Models
             // Check this contact's digits-only number against the prefixes
             foreach (Prefix prefix in prefixes)
             {
-                // This is a plain prefix match on the trimmed digits, so an international form
-                // such as "44800..." never matches "0800".
+                // A plain prefix match on the trimmed digits, whose international 44 is already 0.
                 if (digitsOnlyNumber.StartsWith(prefix.Code))
                 {
                     return true;
@@ -78,6 +77,11 @@ namespace _0800_Wizard.Models
             }
             // Dropping non-digits turns "+44 (0)800 123" into "440800123".
             string number = new string(PhoneNumber.PhoneNumber.Where(g => char.IsDigit(g)).ToArray());
+            // The international form "44800..." becomes "0800..." so it matches the prefixes.
+            if (number.StartsWith("44"))
+            {
+                number = "0" + number.Substring(2);
+            }
             // Numbers longer than 11 digits are cut to their first 11, and shorter ones are kept
             // as they are.
             if (number.Length <= 11)

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Media;
 
 namespace Microsoft.Phone.Controls
 {
@@ -38,5 +40,38 @@ namespace Microsoft.Phone.Controls
         /// Defines both the SystemTrayColor and the Application Bar colors
         /// </summary>
         SystemTrayAndApplicationBars
+    }
+
+    /// <summary>
+    /// Switches the app's theme whatever the phone's theme is.
+    /// </summary>
+    public static class ThemeManager
+    {
+        /// <summary>
+        /// The dark theme's brushes, as ARGB.
+        /// </summary>
+        private static readonly Dictionary<string, Color> DarkBrushes = new Dictionary<string, Color>
+        {
+            { "PhoneBackgroundBrush", Color.FromArgb(255, 0, 0, 0) },
+            { "PhoneForegroundBrush", Color.FromArgb(255, 255, 255, 255) },
+            { "PhoneChromeBrush", Color.FromArgb(255, 31, 31, 31) },
+            { "PhoneSubtleBrush", Color.FromArgb(153, 255, 255, 255) },
+            { "PhoneContrastBackgroundBrush", Color.FromArgb(255, 255, 255, 255) },
+            { "PhoneContrastForegroundBrush", Color.FromArgb(255, 0, 0, 0) },
+            { "PhoneTextBoxBrush", Color.FromArgb(191, 255, 255, 255) },
+            { "PhoneDisabledBrush", Color.FromArgb(102, 255, 255, 255) }
+        };
+
+        /// <summary>
+        /// Sets the theme brushes in the application's resources to the dark palette; the brushes
+        /// are changed in place, so every element that uses one follows.
+        /// </summary>
+        public static void ToDarkTheme()
+        {
+            foreach (KeyValuePair<string, Color> brush in DarkBrushes)
+            {
+                ((SolidColorBrush)Application.Current.Resources[brush.Key]).Color = brush.Value;
+            }
+        }
     }
 }
