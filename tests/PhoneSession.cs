@@ -16,13 +16,14 @@ namespace Wizard.Tests
     {
         private readonly StringWriter output = new StringWriter();
         private readonly Queue<string> answers = new Queue<string>();
+        private readonly StringWriter serverLog = new StringWriter();
 
         public PhoneSession(bool server = true, bool tutorialShown = true)
         {
             Phone.ClearStorage();
             if (server)
             {
-                Server = new ApiServer.Server(Path.Combine(AppContext.BaseDirectory, "sample-data.json"), TextWriter.Null);
+                Server = new ApiServer.Server(Path.Combine(AppContext.BaseDirectory, "sample-data.json"), TextWriter.Synchronized(serverLog));
                 Server.Start(0);
             }
             Environment.SetEnvironmentVariable("WIZARD_API_URL", server ? Server.ApiUrl : "http://127.0.0.1:1/API/");
@@ -34,6 +35,12 @@ namespace Wizard.Tests
         }
 
         public ApiServer.Server Server { get; }
+
+        /// <summary>The server's log: a line for each request and each mail it would send.</summary>
+        public string ServerLog
+        {
+            get { return serverLog.ToString(); }
+        }
 
         /// <summary>What the phone showed when the app started.</summary>
         public string Start { get; private set; }

@@ -265,7 +265,7 @@ namespace StandIn
         /// <summary>The visible element with that name or showing that text, in an open popup first.</summary>
         private FrameworkElement Find(string target)
         {
-            FrameworkElement found = Visible().FirstOrDefault(e => e.Name == target || Text(e) == target);
+            FrameworkElement found = Visible().FirstOrDefault(e => e.Name == target) ?? Visible().FirstOrDefault(e => Text(e) == target);
             if (found == null)
             {
                 throw new InvalidOperationException("nothing on screen is named or shows \"" + target + "\"");
@@ -374,7 +374,7 @@ namespace StandIn
                 }
                 else if (!(e.Parent is ItemsControl) && !IsInItem(e) && (e.Name != null || !String.IsNullOrEmpty(text)))
                 {
-                    screen.WriteLine("  " + e.GetType().Name + (e.Name == null ? String.Empty : " " + e.Name) + (text == null ? String.Empty : ": " + text));
+                    screen.WriteLine("  " + e.GetType().Name + (e.Name == null ? String.Empty : " " + e.Name) + (text == null ? String.Empty : ": " + text.Replace("\n", " ")));
                 }
             }
         }
