@@ -43,10 +43,7 @@ namespace System.Windows.Controls
 
         internal override IEnumerable<FrameworkElement> LogicalChildren()
         {
-            if (Content is FrameworkElement element)
-            {
-                yield return element;
-            }
+            return One(Content);
         }
 
         internal override void AddChild(object child)
@@ -62,10 +59,7 @@ namespace System.Windows.Controls
 
         internal override IEnumerable<FrameworkElement> LogicalChildren()
         {
-            if (Content is FrameworkElement element)
-            {
-                yield return element;
-            }
+            return One(Content);
         }
 
         internal override void AddChild(object child)
@@ -139,10 +133,7 @@ namespace System.Windows.Controls
 
         internal override IEnumerable<FrameworkElement> LogicalChildren()
         {
-            if (Child is FrameworkElement element)
-            {
-                yield return element;
-            }
+            return One(Child);
         }
 
         internal override void AddChild(object child)
@@ -279,10 +270,7 @@ namespace System.Windows.Controls.Primitives
 
         internal override IEnumerable<FrameworkElement> LogicalChildren()
         {
-            if (Child is FrameworkElement element)
-            {
-                yield return element;
-            }
+            return One(Child);
         }
 
         internal override void AddChild(object child)

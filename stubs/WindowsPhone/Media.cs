@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace System.Windows.Input
 {
-    public enum Key { None, Back, Enter, Delete, D0, D1, D2, D3, D4, D5, D6, D7, D8, D9, Go, Unknown }
+    public enum Key { Back, Enter, Delete, D0, D1, D2, D3, D4, D5, D6, D7, D8, D9, Go }
 
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);
 
@@ -70,10 +70,7 @@ namespace System.Windows.Media
     {
         public FontFamily(string familyName)
         {
-            Source = familyName;
         }
-
-        public string Source { get; }
     }
 
     public class ImageSource : DependencyObject

@@ -137,7 +137,7 @@ namespace Microsoft.Phone.Tasks
 
 namespace Microsoft.Phone.UserData
 {
-    public enum FilterKind { None, DisplayName, PhoneNumber }
+    public enum FilterKind { None }
 
     public class ContactPhoneNumber
     {

@@ -132,7 +132,13 @@ namespace System.Windows
 
         internal virtual IEnumerable<FrameworkElement> LogicalChildren()
         {
-            yield break;
+            return One(null);
+        }
+
+        /// <summary>The child as a list of children: none when it is no element.</summary>
+        internal static IEnumerable<FrameworkElement> One(object child)
+        {
+            return child is FrameworkElement element ? new[] { element } : new FrameworkElement[0];
         }
 
         /// <summary>Called by the XAML loader for each child element of this one.</summary>
@@ -194,18 +200,13 @@ namespace System.Windows
         internal static ResourceDictionary Light()
         {
             var resources = new ResourceDictionary();
-            string[] brushes =
-            {
-                "PhoneBackgroundBrush=#FFFFFFFF", "PhoneForegroundBrush=#DE000000", "PhoneChromeBrush=#FFDDDDDD",
-                "PhoneSubtleBrush=#66000000", "PhoneAccentBrush=#FF1BA1E2", "PhoneContrastBackgroundBrush=#DE000000",
-                "PhoneContrastForegroundBrush=#FFFFFFFF", "PhoneTextBoxBrush=#26000000", "PhoneDisabledBrush=#4D000000"
-            };
+            string[] brushes = { "PhoneBackgroundBrush=#FFFFFFFF", "PhoneForegroundBrush=#DE000000", "PhoneChromeBrush=#FFDDDDDD", "PhoneAccentBrush=#FF1BA1E2" };
             foreach (string entry in brushes)
             {
                 string[] pair = entry.Split('=');
                 resources[pair[0]] = new SolidColorBrush(Color.Parse(pair[1]));
             }
-            foreach (string style in new[] { "PhoneTextNormalStyle", "PhoneTextSubtleStyle", "PhoneTextLargeStyle", "PhoneTextExtraLargeStyle", "PhoneTextTitle1Style", "PhoneTextTitle2Style" })
+            foreach (string style in new[] { "PhoneTextNormalStyle", "PhoneTextSubtleStyle", "PhoneTextLargeStyle", "PhoneTextExtraLargeStyle", "PhoneTextTitle2Style" })
             {
                 resources[style] = new Style();
             }

@@ -176,7 +176,11 @@ namespace System.Windows
         {
             string[] parts = element.Name.LocalName.Split('.');
             PropertyInfo property = target.GetType().GetProperty(parts[1]);
-            bool own = property != null && Enumerable.Range(0, 10).Select(i => BaseType(target.GetType(), i)).Any(t => t != null && t.Name == parts[0]);
+            bool own = false;
+            for (Type t = target.GetType(); t != null && property != null; t = t.BaseType)
+            {
+                own |= t.Name == parts[0];
+            }
             Type owner = own ? null : TypeOf(element.Name.Namespace + parts[0], false);
             if (!own && owner?.GetMethod("Set" + parts[1]) == null)
             {
@@ -205,15 +209,6 @@ namespace System.Windows
                     property.SetValue(target, Create(child, context));
                 }
             }
-        }
-
-        private static Type BaseType(Type type, int depth)
-        {
-            for (int i = 0; i < depth && type != null; i++)
-            {
-                type = type.BaseType;
-            }
-            return type;
         }
 
         private static void SetAttached(Type owner, string name, object target, object value, Context context)

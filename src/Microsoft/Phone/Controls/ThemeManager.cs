@@ -54,12 +54,7 @@ namespace Microsoft.Phone.Controls
         {
             { "PhoneBackgroundBrush", Color.FromArgb(255, 0, 0, 0) },
             { "PhoneForegroundBrush", Color.FromArgb(255, 255, 255, 255) },
-            { "PhoneChromeBrush", Color.FromArgb(255, 31, 31, 31) },
-            { "PhoneSubtleBrush", Color.FromArgb(153, 255, 255, 255) },
-            { "PhoneContrastBackgroundBrush", Color.FromArgb(255, 255, 255, 255) },
-            { "PhoneContrastForegroundBrush", Color.FromArgb(255, 0, 0, 0) },
-            { "PhoneTextBoxBrush", Color.FromArgb(191, 255, 255, 255) },
-            { "PhoneDisabledBrush", Color.FromArgb(102, 255, 255, 255) }
+            { "PhoneChromeBrush", Color.FromArgb(255, 31, 31, 31) }
         };
 
         /// <summary>
