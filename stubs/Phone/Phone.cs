@@ -115,8 +115,10 @@ namespace StandIn
                         throw new InvalidOperationException("unknown command \"" + words[0] + "\"");
                 }
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex)
             {
+                // The app's own exceptions go to its UnhandledException on the UI thread; what
+                // reaches here is a command the phone could not carry out.
                 output.WriteLine("phone: " + ex.Message);
             }
         }
