@@ -274,25 +274,16 @@ namespace Microsoft.Phone.Controls
         internal void Follow(Uri uri)
         {
             var dispatcher = Dispatcher;
-            dispatcher.OperationStarted();
             dispatcher.BeginInvoke(() =>
             {
                 var navigating = new NavigatingEventArgs(uri);
-                try
-                {
-                    Navigating?.Invoke(this, navigating);
-                }
-                finally
-                {
-                    if (navigating.Cancel)
-                    {
-                        dispatcher.OperationCompleted();
-                    }
-                }
+                Navigating?.Invoke(this, navigating);
                 if (navigating.Cancel)
                 {
                     return;
                 }
+                // The fetch is outstanding work: the app is not idle until its result is posted.
+                dispatcher.OperationStarted();
                 Http.GetStringAsync(uri).ContinueWith(fetch =>
                 {
                     dispatcher.BeginInvoke(() =>
