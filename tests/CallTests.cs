@@ -49,6 +49,9 @@ namespace Wizard.Tests
                 s.Do("tap Clear");
                 s.Dial("01632960000");
                 Assert.Contains("MESSAGE BOX Validation Error: The phone number has an invalid prefix.", s.Do("tap Call"));
+                s.Do("tap Clear");
+                s.Dial("*0800123");
+                Assert.Contains("MESSAGE BOX Validation Error: The phone number has an invalid prefix.", s.Do("tap Call"));
                 Assert.DoesNotContain("adnos", s.ServerLog);
             }
         }

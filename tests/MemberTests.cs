@@ -106,7 +106,7 @@ namespace Wizard.Tests
                 Assert.DoesNotContain("BtnWithdraw", PhoneSession.LastScreen(shown));
                 Assert.Contains("WITHDRAWAL userID=1001 amount=4.50 paypalEmailAddress=alice@example.com", s.ServerLog);
 
-                Assert.StartsWith("=== _0800_Wizard.UserLogin", PhoneSession.LastScreen(s.Do("tap Log out")));
+                Assert.StartsWith("=== _0800_Wizard.UserLogin", PhoneSession.LastScreen(s.Do("type EditUserCLI 07700900888\ntap Log out")));
                 Assert.StartsWith("=== _0800_Wizard.UserLogin", PhoneSession.LastScreen(s.Do("appbar dialler\nappbar settings")));
             }
         }
@@ -146,6 +146,12 @@ namespace Wizard.Tests
                 Assert.Contains("A password reset email has been sent", s.Do("select listBox 0"));
                 Assert.Equal(2, s.ServerLog.Split("MAIL to=alice@example.com").Length - 1);
             }
+            using (var s = new PhoneSession(server: false))
+            {
+                string shown = s.Do("appbar settings\ntap Forgotten password\ntype Email alice@example.com\ntap Reset password");
+                Assert.Contains("MESSAGE BOX ERROR: There was an unexpected error.", shown);
+                Assert.DoesNotContain("no users found", shown);
+            }
         }
 
         [Fact]
@@ -153,7 +159,8 @@ namespace Wizard.Tests
         {
             using (var s = new PhoneSession())
             {
-                s.Do("appbar settings");
+                s.Dial("08001234567");
+                s.Do("tap Call\nappbar settings", "OK");
                 LogIn(s, "alice@example.com", "alice123", "07700900123");
                 string shown = s.Do("appbar recent", "OK");
                 Assert.Contains("MESSAGE BOX Please validate your mobile number", shown);
@@ -164,10 +171,14 @@ namespace Wizard.Tests
                 Assert.Contains("MESSAGE BOX Number Validation Error: Please enter a valid phone number beginning 07.", s.Do("type UserCLI 01632960000\ntap Update"));
                 s.Do("type UserCLI 07700900777\ntap Update");
                 Assert.Contains("cli=07700900777", s.ServerLog);
+                s.Do("appbar dialler");
+                s.Dial("08081234567");
+                s.Do("tap Call\nappbar recent", "Cancel");
 
                 shown = s.Do("tap Log out");
                 Assert.Contains("Button BtnLoginToggle: Log in", shown);
                 Assert.DoesNotContain("StatsPanel", PhoneSession.LastScreen(shown));
+                Assert.Contains("listBox (0 items)", s.Do("flick listBox 0 0", "OK"));
             }
         }
     }

@@ -108,6 +108,7 @@ namespace Wizard.Tests
             bad.ParseXML("<struct><member><name>status</name></struct>");
             Assert.Equal("ERROR", bad.Status);
             Assert.Equal("ERRXML", bad.Code);
+            Assert.True(bad.IsError);
             Assert.True(bad.IsFinished);
         }
 

@@ -76,9 +76,9 @@ namespace Wizard.Tests
         {
             using (var s = new PhoneSession(server: false))
             {
-                s.Dial("*0800123");
-                string shown = s.Do("tap Call", "OK");
-                Assert.Contains("MESSAGE BOX ERROR!: An unexpected behaviour occured.  The message was: The input string '*080' was not in a correct format.", shown);
+                PhoneHost.Frame.Dispatcher.BeginInvoke(() => throw new InvalidOperationException("A handler failed."));
+                string shown = s.Do("clipboard 1", "OK");
+                Assert.Contains("MESSAGE BOX ERROR!: An unexpected behaviour occured.  The message was: A handler failed.", shown);
                 Assert.Contains("phone: e-mail composed: to errorreports@mail.example", shown);
                 Assert.False(s.Ended);
 

@@ -245,6 +245,7 @@ namespace _0800_Wizard
                 this.MainDetails.Add("error", ex.Message);
                 this.MainDetails.Add("code", "WEBERR");
                 this.Response.IsFinished = true;
+                this.HasFinished = true;
                 return;
             }
 

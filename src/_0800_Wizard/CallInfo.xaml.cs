@@ -104,6 +104,11 @@ namespace _0800_Wizard
 
         private void CallAgain(object sender, MouseButtonEventArgs e)
         {
+            // A lookup still running is not started twice
+            if (this.worker != null && worker.IsBusy)
+            {
+                return;
+            }
             String phoneNumber = this.EnteredNumber.Text;
 
             if (String.IsNullOrWhiteSpace(phoneNumber) || phoneNumber.Length < 8 || phoneNumber.Length > 11)
@@ -197,7 +202,7 @@ namespace _0800_Wizard
             if (!this.apiResponse.Details.ContainsKey("status"))
             {
                 this.apiResponse.Details.Add("status", "ERROR");
-                this.apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                this.apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             if ("OK" != this.apiResponse.Details["status"])

@@ -69,9 +69,8 @@ namespace _0800_Wizard
         void Contacts_SearchCompleted(object sender, ContactsSearchEventArgs e)
         {
             this.Filtering.IsOpen = false;
-            // Only each contact's first phone number is checked; other freephone numbers on the
-            // same contact are missed.
-            IEnumerable<PhoneContact> unfilteredList = e.Results.Select(m => new PhoneContact() { DisplayName = m.DisplayName, PhoneNumber = m.PhoneNumbers.FirstOrDefault() });
+            // Every phone number of each contact is checked, each as its own entry.
+            IEnumerable<PhoneContact> unfilteredList = e.Results.SelectMany(m => m.PhoneNumbers.Select(n => new PhoneContact() { DisplayName = m.DisplayName, PhoneNumber = n }));
             IEnumerable<PhoneContact> collection = unfilteredList.Where(c => c.IsAllowedNumber());
 
             // Count() runs the filter over every contact; the list is then bound to the same

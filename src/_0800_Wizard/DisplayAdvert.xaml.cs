@@ -67,6 +67,9 @@ namespace _0800_Wizard
             wbAdvert.IsEnabled = true;
             wbAdvert.IsScriptEnabled = true;
             wbAdvert.Source = new Uri(this.advertURL, UriKind.Absolute);
+            // Removed first, so a page navigated to again keeps one handler of each
+            wbAdvert.NavigationFailed -= AdvertBrowser_NavigationFailed;
+            wbAdvert.Navigating -= AdvertBrowser_Navigating;
             wbAdvert.NavigationFailed += new NavigationFailedEventHandler(AdvertBrowser_NavigationFailed);
             wbAdvert.Navigating += new EventHandler<NavigatingEventArgs>(AdvertBrowser_Navigating);
 
@@ -122,6 +125,11 @@ namespace _0800_Wizard
 
         protected void OverlayNewNumber(string numberToOverlay)
         {
+            // A request still running is not sent twice
+            if (this.bw != null && this.bw.IsBusy)
+            {
+                return;
+            }
             User user = callsHelper.LoadUser();
 
             this.newNumberToOverlay = numberToOverlay;
@@ -195,7 +203,7 @@ namespace _0800_Wizard
             if (!this.apiResponse.Details.ContainsKey("status"))
             {
                 this.apiResponse.Details.Add("status", "ERROR");
-                this.apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                this.apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             if (this.apiResponse.Details.ContainsKey("status") && "OK" == this.apiResponse.Details["status"])

@@ -51,6 +51,11 @@ namespace _0800_Wizard
 
         private void BtnReset_Click(object sender, RoutedEventArgs e)
         {
+            // A request still running is not sent twice
+            if (this.apiWorker != null && apiWorker.IsBusy)
+            {
+                return;
+            }
             //validate email
             if (!Validator.IsValidEmail(Email.Text.Trim()))
             {
@@ -125,10 +130,12 @@ namespace _0800_Wizard
                 return;
             }
 
+            // A blank reply or a failed connection is not the server finding no such account
+            bool failed = !this.apiResponse.Details.ContainsKey("status") || this.apiResponse.Details.ContainsKey("code") && "WEBERR" == this.apiResponse.Details["code"];
             if (!this.apiResponse.Details.ContainsKey("status"))
             {
                 this.apiResponse.Details.Add("status", "ERROR");
-                this.apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                this.apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             this.Working.IsOpen = false;
@@ -137,6 +144,10 @@ namespace _0800_Wizard
             {
                 MessageBox.Show("A password reset email has been sent to the address supplied.  Please follow the instructions in your email to reset your password.", "Forgotten Password", MessageBoxButton.OK);
                 BtnDone_Click(null, null);
+            }
+            else if (failed)
+            {
+                MessageBox.Show(this.apiHelper.FriendlyError(this.apiResponse.Details["error"]), this.apiResponse.Details["status"], MessageBoxButton.OK);
             }
             else
             {
@@ -177,7 +188,7 @@ namespace _0800_Wizard
             if (!this.apiResponse.Details.ContainsKey("status"))
             {
                 this.apiResponse.Details.Add("status", "ERROR");
-                this.apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                this.apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             if ("OK" == this.apiResponse.Details["status"])

@@ -22,11 +22,10 @@ namespace _0800_Wizard
     public partial class CallHistory : PhoneApplicationPage
     {
         /// <summary>
-        /// Each StartUpdatingStats call replaces these three fields, so a worker that is still
-        /// running reads whichever helper and response are stored here now.
+        /// Each StartUpdatingStats call replaces these fields; a worker that is still running keeps
+        /// the helper it was started with and its own response.
         /// </summary>
         ApiHelper apiHelper;
-        StatsGetResponse apiResponse;
         BackgroundWorker apiWorker;
 
         /// <summary>
@@ -93,23 +92,26 @@ namespace _0800_Wizard
             // starts.
             if (!apiWorker.IsBusy)
             {
-                apiWorker.RunWorkerAsync();
+                apiWorker.RunWorkerAsync(apiHelper);
             }
         }
 
         private void WorkerDo(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = (BackgroundWorker)sender;
+            ApiHelper helper = (ApiHelper)e.Argument;
 
-            apiResponse = new StatsGetResponse();
-            apiHelper.GetResponse(apiResponse);
+            // The response is handed on as the result, so a second refresh cannot swap it
+            StatsGetResponse apiResponse = new StatsGetResponse();
+            e.Result = apiResponse;
+            helper.GetResponse(apiResponse);
             // Polls every 5 ms until the response reports it has finished; a cancel request also
             // stops the helper and the response.
             while (!apiResponse.IsFinished)
             {
-                if (apiWorker.CancellationPending)
+                if (worker.CancellationPending)
                 {
-                    apiHelper.CancelTask();
+                    helper.CancelTask();
                     apiResponse.CancelTask();
                     break;
                 }
@@ -129,13 +131,14 @@ namespace _0800_Wizard
             {
                 return;
             }
-            else if (!apiResponse.Details.ContainsKey("status"))
+            StatsGetResponse apiResponse = (StatsGetResponse)e.Result;
+            if (!apiResponse.Details.ContainsKey("status"))
             {
                 // Create a default details response
                 apiResponse.Details.Add("status", "ERROR");
                 // A response with no status is turned into an error, so the error branch below
                 // always finds "status" and "error" keys.
-                apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             //filter out errors
@@ -294,6 +297,7 @@ namespace _0800_Wizard
                 // Logging out saves a fresh User, and the list then shows the calls stored under
                 // id "0".
                 storageHelper.SaveUser(new User());
+                userId = "0";
 
                 // Hide the MSISDN panel and update text on toggle button
                 BtnLoginToggle.Content = "Log in";

@@ -146,7 +146,7 @@ namespace _0800_Wizard
             if (!apiResponse.Details.ContainsKey("status"))
             {
                 apiResponse.Details.Add("status", "ERROR");
-                apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             if ("OK" != apiResponse.Details["status"])
@@ -264,7 +264,7 @@ namespace _0800_Wizard
             if (!apiResponse.Details.ContainsKey("status"))
             {
                 apiResponse.Details.Add("status", "ERROR");
-                apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             if ("OK" != apiResponse.Details["status"])

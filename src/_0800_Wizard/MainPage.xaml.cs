@@ -140,6 +140,11 @@ namespace _0800_Wizard
 
         private void Call_Click(Object sender, RoutedEventArgs e)
         {
+            // A lookup still running is not started twice
+            if (null != apiWorker && apiWorker.IsBusy)
+            {
+                return;
+            }
             String validationError = ValidateNumber(NumberDisplay.Text.Trim());
             if (0 < validationError.Length)
             {
@@ -191,9 +196,10 @@ namespace _0800_Wizard
             if (8 > NumberDisplay.Text.Length || 11 < NumberDisplay.Text.Length)
                 return "The phone number should be between " + 8 + " and " + 11 + " digits.";
 
-            // The length check above ensures at least four characters; a * or # in them makes
-            // Convert throw.
-            int prefix = Convert.ToInt16(NumberDisplay.Text.Substring(0, 4), CultureInfo.InvariantCulture);
+            // The length check above ensures at least four characters; a * or # in them leaves
+            // prefix 0, an invalid prefix.
+            short prefix;
+            Int16.TryParse(NumberDisplay.Text.Substring(0, 4), NumberStyles.Integer, CultureInfo.InvariantCulture, out prefix);
             Boolean valid800 = 800 == prefix || 808 == prefix;
             Boolean valid500 = 500 == prefix;
             if (!valid800 && !valid500)
@@ -284,7 +290,7 @@ namespace _0800_Wizard
             if (!apiResponse.Details.ContainsKey("status"))
             {
                 apiResponse.Details.Add("status", "ERROR");
-                apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             if ("OK" != apiResponse.Details["status"])

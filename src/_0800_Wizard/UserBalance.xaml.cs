@@ -17,7 +17,6 @@ namespace _0800_Wizard
     {
         User user;
         ApiHelper balanceHelper;
-        GenericResponse balanceResponse;
         private BackgroundWorker worker;
 
         public UserBalance()
@@ -56,13 +55,17 @@ namespace _0800_Wizard
 
         private void BtnLogout_Click(Object sender, RoutedEventArgs e)
         {
+            // A balance request still running would save the member back over the log out
+            if (worker != null && worker.IsBusy)
+            {
+                worker.CancelAsync();
+            }
             // Logout and return to login screen
             User newUser = new User();
             StorageHelper.GetInstance().SaveUser(newUser);
-            // Removing the back entry means the Back key from the login page cannot return to this
-            // page once logged out.
-            NavigationService.RemoveBackEntry();
-            NavigationService.Navigate(new Uri("/UserLogin.xaml", UriKind.Relative));
+            // The login page removes this page's back entry, so the Back key from the login page
+            // cannot return to this page once logged out.
+            NavigationService.Navigate(new Uri("/UserLogin.xaml?pageFrom=balance", UriKind.Relative));
         }
 
         private void UpdateBalances(Object sender, RoutedEventArgs e)
@@ -92,25 +95,28 @@ namespace _0800_Wizard
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerComplete);
             if (!worker.IsBusy)
             {
-                worker.RunWorkerAsync();
+                worker.RunWorkerAsync(balanceHelper);
             }
         }
 
         /// <summary>
-        /// Shared by the balance and withdraw requests: whichever ran last set balanceHelper, and
-        /// balanceResponse is rebuilt on each run.
+        /// Shared by the balance and withdraw requests: each run takes the helper it was started
+        /// with and hands its own response on as the result.
         /// </summary>
         private void WorkerDo(object sender, DoWorkEventArgs e)
         {
-            balanceResponse = new GenericResponse();
-            balanceHelper.GetResponse(balanceResponse);
+            BackgroundWorker worker = (BackgroundWorker)sender;
+            ApiHelper helper = (ApiHelper)e.Argument;
+            GenericResponse balanceResponse = new GenericResponse();
+            e.Result = balanceResponse;
+            helper.GetResponse(balanceResponse);
             // Polls every 5 ms until the helper marks the response finished, checking for
             // cancellation on each pass.
             while (!balanceResponse.IsFinished)
             {
                 if (worker.CancellationPending)
                 {
-                    balanceHelper.CancelTask();
+                    helper.CancelTask();
                     balanceResponse.CancelTask();
                     break;
                 }
@@ -130,12 +136,13 @@ namespace _0800_Wizard
             {
                 return;
             }
+            GenericResponse balanceResponse = (GenericResponse)e.Result;
 
             // Try to load the information
             if (!balanceResponse.Details.ContainsKey("status"))
             {
                 balanceResponse.Details.Add("status", "ERROR");
-                balanceResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                balanceResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
             if (!("OK".Equals(balanceResponse.Details["status"])))
             {
@@ -207,7 +214,7 @@ namespace _0800_Wizard
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WithdrawComplete);
             if (!worker.IsBusy)
             {
-                worker.RunWorkerAsync();
+                worker.RunWorkerAsync(balanceHelper);
             }
         }
 
@@ -217,12 +224,13 @@ namespace _0800_Wizard
             {
                 return;
             }
+            GenericResponse balanceResponse = (GenericResponse)e.Result;
 
             // Try to load the information
             if (!balanceResponse.Details.ContainsKey("status"))
             {
                 balanceResponse.Details.Add("status", "ERROR");
-                balanceResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                balanceResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
             if (!("OK".Equals(balanceResponse.Details["status"])))
             {

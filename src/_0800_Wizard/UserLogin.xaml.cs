@@ -27,8 +27,24 @@ namespace _0800_Wizard
             InitializeComponent();
         }
 
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            // After a log out the balance page behind this one is dropped
+            String pageFrom;
+            if (NavigationMode.New == e.NavigationMode && NavigationContext.QueryString.TryGetValue("pageFrom", out pageFrom) && "balance" == pageFrom)
+            {
+                NavigationService.RemoveBackEntry();
+            }
+        }
+
         private void BtnLogin_Click(object sender, RoutedEventArgs e)
         {
+            // A login still running is not started twice
+            if (worker != null && worker.IsBusy)
+            {
+                return;
+            }
             List<String> errors = ValidateInputs();
             if (errors.Count != 0)
             {
@@ -294,8 +310,7 @@ namespace _0800_Wizard
         private void BtnForgot_Click(object sender, RoutedEventArgs e)
         {
             BtnCancel_Click(null, null); // Stop login if in progress
-            // The email is put straight into the query string without escaping.
-            NavigationService.Navigate(new Uri("/ForgottenPassword.xaml?email=" + Email.Text.Trim(), UriKind.Relative));
+            NavigationService.Navigate(new Uri("/ForgottenPassword.xaml?email=" + HttpUtility.UrlEncode(Email.Text.Trim()), UriKind.Relative));
         }
 
         private void FormInput_KeyDown(object sender, KeyEventArgs e)

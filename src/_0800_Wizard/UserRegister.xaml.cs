@@ -30,6 +30,11 @@ namespace _0800_Wizard
 
         private void BtnJoin_Click(object sender, RoutedEventArgs e)
         {
+            // A registration still running is not sent twice
+            if (null != this.worker && this.worker.IsBusy)
+            {
+                return;
+            }
             string error = ValidateTheForm();
             if (!String.IsNullOrEmpty(error))
             {

@@ -67,6 +67,13 @@ namespace _0800_Wizard
             if (index < 0) { return; }
 
             string selectedItem = (string)list.SelectedItem;
+            // Cleared at once, so the same username can be picked again after a failed request
+            list.SelectedIndex = -1;
+            // A reset request still running is not replaced by a second one
+            if (null != this.apiWorker && this.apiWorker.IsBusy)
+            {
+                return;
+            }
 
             Dictionary<string, string> requestParams = new Dictionary<string, string>();
             requestParams.Add("method", "prepayUserPasswordResetRequest");
@@ -125,7 +132,7 @@ namespace _0800_Wizard
             if (!this.apiResponse.Details.ContainsKey("status"))
             {
                 this.apiResponse.Details.Add("status", "ERROR");
-                this.apiResponse.Details.Add("error", "A blank response was returned.  Please check your data connection or try again later.");
+                this.apiResponse.Details["error"] = "A blank response was returned.  Please check your data connection or try again later.";
             }
 
             this.Working.IsOpen = false;

@@ -47,15 +47,14 @@ namespace _0800_Wizard.Models
 
         public int CompareTo(Prefix other)
         {
-            // Ordering compares parsed rates, but equality compares the raw strings, so "2.0" and
-            // "2" sort as neither equal nor less.
+            // Ordering and equality both compare parsed rates, so "2.0" and "2" are equal.
             if (this.DecimalRate() < other.DecimalRate())
             {
                 return -1;
             }
             else
             {
-                return this.Rate == other.Rate ? 0 : 1;
+                return this.DecimalRate() == other.DecimalRate() ? 0 : 1;
             }
         }
     }

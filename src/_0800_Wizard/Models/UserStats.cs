@@ -36,11 +36,10 @@ namespace _0800_Wizard.Models
             {
                 durationTotal = 0;
             }
-            // The seconds are not zero-padded, so 125 gives "2m 5s", although the null case
-            // returns "0m 00s".
+            // The seconds are zero-padded, so 125 gives "2m 05s", as the null case's "0m 00s".
             int seconds = (durationTotal % 60);
             int minutes = (durationTotal - seconds) / 60;
-            return minutes + "m " + seconds + "s";
+            return minutes + "m " + seconds.ToString("00") + "s";
         }
 
         public String NumberOfCalls()

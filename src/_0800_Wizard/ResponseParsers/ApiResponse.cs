@@ -115,8 +115,7 @@ namespace _0800_Wizard.ResponseParsers
             }
             catch (XmlException xe)
             {
-                // A malformed reply is turned into an ERROR status with the ERRXML code. IsError
-                // is not set on this path.
+                // A malformed reply is turned into an ERROR status with the ERRXML code.
                 HandleXMLException(xe);
             }
             // IsFinished is set after normal completion or after an XML error, but not after
@@ -139,6 +138,7 @@ namespace _0800_Wizard.ResponseParsers
 
         public virtual void HandleXMLException(XmlException xe)
         {
+            IsError = true;
             Status = "ERROR";
             Code = "ERRXML";
             Error = xe.Message;

@@ -88,10 +88,8 @@ namespace _0800_Wizard.Utilities
         /// <returns>True if has a valid format.</returns>
         public static bool IsValidPhone(string phone)
         {
-            // Starts with a zero
-            var regex = new Regex("^0[0-9]+");
-            // Match is not anchored at the end, so "0123abc" passes; only the leading zero and at
-            // least one digit after it are required.
+            // Starts with a zero, then digits only
+            var regex = new Regex("^0[0-9]+$");
             var match = regex.Match(phone);
 
             return match.Success;
@@ -117,8 +115,7 @@ namespace _0800_Wizard.Utilities
         /// <returns>True if valid.</returns>
         public static bool IsValidContactPhone(string phone)
         {
-            // Requires 8 to 11 characters and a leading zero; with the unanchored pattern,
-            // non-digit characters after the first digits are still accepted.
+            // Requires 8 to 11 digits with a leading zero.
             return IsValidMinimumLength(phone, PhoneLengthMinimum) && 
                 IsValidMaximumLength(phone, PhoneLengthMaximum) &&
                 IsValidPhone(phone);
