@@ -135,7 +135,9 @@ namespace _0800_Wizard
             }
 
             //create the api request
-            Dictionary<String, String> requestDictionary = new Dictionary<String, String>();            requestDictionary.Add("number", phoneNumber);            if (user.IsLoggedIn)
+            Dictionary<String, String> requestDictionary = new Dictionary<String, String>();
+            requestDictionary.Add("number", phoneNumber);
+            if (user.IsLoggedIn)
             {
                 requestDictionary.Add("method", "adnosPrepay");
                 requestDictionary.Add("doNotOverlayIfAdvert", "1");
@@ -159,7 +161,9 @@ namespace _0800_Wizard
             {
                 worker.RunWorkerAsync();
             }
-        }        private void WorkerDo(object sender, DoWorkEventArgs e)
+        }
+
+        private void WorkerDo(object sender, DoWorkEventArgs e)
         {
             // Get the BackgroundWorker that raised this event.
             BackgroundWorker worker = sender as BackgroundWorker;
