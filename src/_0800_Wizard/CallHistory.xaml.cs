@@ -315,12 +315,12 @@ namespace _0800_Wizard
 
             // Lengths are checked first so each failure gets its own message; only then is the
             // number checked for format and a UK mobile prefix.
-            if (!Validator.IsValidMinimumLength(newValue, 8))
+            if (!Validator.IsValidMinimumLength(newValue, Validator.PhoneLengthMinimum))
             {
                 MessageBox.Show("Phone number is too short", "Number Validation Error", MessageBoxButton.OK);
                 return;
             }
-            else if (!Validator.IsValidMaximumLength(newValue, 11))
+            else if (!Validator.IsValidMaximumLength(newValue, Validator.PhoneLengthMaximum))
             {
                 MessageBox.Show("Phone number is too long", "Number Validation Error", MessageBoxButton.OK);
                 return;

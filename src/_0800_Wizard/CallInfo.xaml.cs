@@ -14,6 +14,7 @@ using _0800_Wizard.ResponseParsers;
 
 using Microsoft.Phone.Tasks;
 using _0800_Wizard.Models;
+using _0800_Wizard.Utilities;
 
 namespace _0800_Wizard
 {
@@ -111,7 +112,7 @@ namespace _0800_Wizard
             }
             String phoneNumber = this.EnteredNumber.Text;
 
-            if (String.IsNullOrWhiteSpace(phoneNumber) || phoneNumber.Length < 8 || phoneNumber.Length > 11)
+            if (String.IsNullOrWhiteSpace(phoneNumber) || phoneNumber.Length < Validator.PhoneLengthMinimum || phoneNumber.Length > Validator.PhoneLengthMaximum)
             {
                 MessageBox.Show("The phone number should be between 8 and 11 digits.", "Attention!", MessageBoxButton.OK);
                 return;

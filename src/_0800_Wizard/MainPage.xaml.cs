@@ -8,6 +8,7 @@ using Microsoft.Phone.Tasks;
 using System.ComponentModel;
 using _0800_Wizard.Models;
 using _0800_Wizard.ResponseParsers;
+using _0800_Wizard.Utilities;
 using System.Windows.Media;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -73,9 +74,9 @@ namespace _0800_Wizard
                     pageFrom = "0" + pageFrom.Substring(2);
                 }
                 // Check for too many digits (+44 is two fewer characters so 13-2=11)
-                if (11 < pageFrom.Length)
+                if (Validator.PhoneLengthMaximum < pageFrom.Length)
                 {
-                    pageFrom = pageFrom.Substring(0, 11);
+                    pageFrom = pageFrom.Substring(0, Validator.PhoneLengthMaximum);
                 }
                 NumberDisplay.Text = pageFrom;
             }
@@ -115,7 +116,7 @@ namespace _0800_Wizard
             Button button = (Button)sender;
 
             // Validate length
-            if (NumberDisplay.Text.Length < 11)
+            if (NumberDisplay.Text.Length < Validator.PhoneLengthMaximum)
             {
                 NumberDisplay.Text = NumberDisplay.Text + (String)button.Content;
             }
@@ -193,8 +194,8 @@ namespace _0800_Wizard
         /// </summary>
         private String ValidateNumber(String number)
         {
-            if (8 > NumberDisplay.Text.Length || 11 < NumberDisplay.Text.Length)
-                return "The phone number should be between " + 8 + " and " + 11 + " digits.";
+            if (Validator.PhoneLengthMinimum > NumberDisplay.Text.Length || Validator.PhoneLengthMaximum < NumberDisplay.Text.Length)
+                return "The phone number should be between " + Validator.PhoneLengthMinimum + " and " + Validator.PhoneLengthMaximum + " digits.";
 
             // The length check above ensures at least four characters; a * or # in them leaves
             // prefix 0, an invalid prefix.
@@ -382,7 +383,7 @@ namespace _0800_Wizard
             else if (Clipboard.ContainsText())
             {
                 String digits = Regex.Replace(Clipboard.GetText(), "[^0-9]", String.Empty);
-                NumberDisplay.Text = 11 < digits.Length ? digits.Substring(0, 11) : digits;
+                NumberDisplay.Text = Validator.PhoneLengthMaximum < digits.Length ? digits.Substring(0, Validator.PhoneLengthMaximum) : digits;
             }
         }
     }

@@ -282,10 +282,10 @@ namespace _0800_Wizard
                 // A number is limited to 11 digits. The key that makes the 11th digit is added by
                 // hand, any later key is swallowed, and then focus moves away, which closes the
                 // keyboard.
-                if ((text.Length + 1) >= 11)
+                if ((text.Length + 1) >= Validator.PhoneLengthMaximum)
                 {
                     e.Handled = true;
-                    if ((text.Length + 1) == 11)
+                    if ((text.Length + 1) == Validator.PhoneLengthMaximum)
                     {
                         // The key press is marked handled, so the digit is appended by hand,
                         // converted from the key code.
@@ -303,10 +303,10 @@ namespace _0800_Wizard
             if (e.Key != Key.Back && e.Key != Key.Delete)
             {
                 String text = this.ContactPhoneNumber.Text;
-                if ((text.Length + 1) >= 11)
+                if ((text.Length + 1) >= Validator.PhoneLengthMaximum)
                 {
                     e.Handled = true;
-                    if ((text.Length + 1) == 11)
+                    if ((text.Length + 1) == Validator.PhoneLengthMaximum)
                     {
                         this.ContactPhoneNumber.Text = text + Validator.ConvertKeyToString(e.Key);
                     }
@@ -322,7 +322,7 @@ namespace _0800_Wizard
             String text = this.EditUserCLI.Text;
             // Must be at least 8 characters, a phone number and a UK mobile, or the stored number
             // is put back.
-            if (!Validator.IsValidMinimumLength(text, 8) || !Validator.IsValidPhone(text) || !Validator.IsValidUKMobile(text))
+            if (!Validator.IsValidMinimumLength(text, Validator.PhoneLengthMinimum) || !Validator.IsValidPhone(text) || !Validator.IsValidUKMobile(text))
             {
                 MessageBox.Show("Please enter a valid 07 phone number.");
                 this.EditUserCLI.Text = user.UserCLI;

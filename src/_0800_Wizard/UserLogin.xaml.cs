@@ -92,13 +92,13 @@ namespace _0800_Wizard
             }
             else
             {
-                if (!Validator.IsValidMinimumLength(phone, 8))
+                if (!Validator.IsValidMinimumLength(phone, Validator.PhoneLengthMinimum))
                 {
                     errors.Add("Your phone number is too short.");
                 }
                 else
                 {
-                    if (!Validator.IsValidMaximumLength(phone, 11))
+                    if (!Validator.IsValidMaximumLength(phone, Validator.PhoneLengthMaximum))
                     {
                         errors.Add("Your phone number is too long.");
                     }
@@ -319,10 +319,10 @@ namespace _0800_Wizard
 
             // Special handling for Phone Number text box because the keyboard does not have a .Go
             // key, but we want to execute the form with it being touched.
-            if ("Phone".Equals(name) && e.Key != Key.Back && Phone.Text.Length + 1 >= 11)
+            if ("Phone".Equals(name) && e.Key != Key.Back && Phone.Text.Length + 1 >= Validator.PhoneLengthMaximum)
             {
                 // Control limit to 11 characters
-                if (Phone.Text.Length + 1 > 11)
+                if (Phone.Text.Length + 1 > Validator.PhoneLengthMaximum)
                 {
                     e.Handled = true;
                 }

@@ -158,7 +158,7 @@ namespace _0800_Wizard
                 this.Password.Focus();
                 return "Please enter a password.";
             }
-            if (!Validator.IsValidMinimumLength(this.Password.Password, 6))
+            if (!Validator.IsValidMinimumLength(this.Password.Password, Validator.PasswordLengthMinimum))
             {
                 this.Password.Focus();
                 return "Your password is too short.";
@@ -176,12 +176,12 @@ namespace _0800_Wizard
                 this.Phone.Focus();
                 return "Please enter a phone number.";
             }
-            if (!Validator.IsValidMinimumLength(phone, 8))
+            if (!Validator.IsValidMinimumLength(phone, Validator.PhoneLengthMinimum))
             {
                 this.Phone.Focus();
                 return "Your phone number is too short.";
             }
-            if (!Validator.IsValidMaximumLength(phone, 11))
+            if (!Validator.IsValidMaximumLength(phone, Validator.PhoneLengthMaximum))
             {
                 this.Phone.Focus();
                 return "Your phone number is too long.";
@@ -215,9 +215,9 @@ namespace _0800_Wizard
             string name = ((Control)sender).Name;
 
             // Limit the phone number length, still allowing backspace
-            if ("Phone" == name && Key.Back != e.Key && (this.Phone.Text.Length + 1) >= 11)
+            if ("Phone" == name && Key.Back != e.Key && (this.Phone.Text.Length + 1) >= Validator.PhoneLengthMaximum)
             {
-                if ((this.Phone.Text.Length + 1) > 11)
+                if ((this.Phone.Text.Length + 1) > Validator.PhoneLengthMaximum)
                 {
                     e.Handled = true;
                 }

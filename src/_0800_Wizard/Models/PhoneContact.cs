@@ -84,13 +84,13 @@ namespace _0800_Wizard.Models
             }
             // Numbers longer than 11 digits are cut to their first 11, and shorter ones are kept
             // as they are.
-            if (number.Length <= 11)
+            if (number.Length <= Validator.PhoneLengthMaximum)
             {
                 return number;
             }
             else
             {
-                return number.Substring(0, 11);
+                return number.Substring(0, Validator.PhoneLengthMaximum);
             }
         }
     }
