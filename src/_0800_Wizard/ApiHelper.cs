@@ -154,10 +154,8 @@ namespace _0800_Wizard
         private void AddDefaultParams()
         { 
             // Get the application version from the assembly name
-            char[] delimiterChars = { '=' };
-            string fullVersion = Assembly.GetExecutingAssembly().FullName.Split(delimiterChars)[1];
-            char[] delimiterChars2 = { ',' };
-            string appVersion = fullVersion.Split(delimiterChars2)[0];
+            string fullVersion = Assembly.GetExecutingAssembly().FullName.Split('=')[1];
+            string appVersion = fullVersion.Split(',')[0];
             
             // Get the default OS and device
             string OSVersion = System.Environment.OSVersion.Platform.ToString();

@@ -298,11 +298,11 @@ namespace _0800_Wizard
             // The check reads the Content of RootFrame while the navigation goes through
             // RootVisual; these are the same object once CompleteInitializePhoneApplication has
             // run.
-            if (user.IsLoggedIn && "_0800_Wizard.UserBalance" != ((PhoneApplicationFrame)RootFrame).Content.GetType().ToString() )
+            if (user.IsLoggedIn && "_0800_Wizard.UserBalance" != RootFrame.Content.GetType().ToString() )
             {
                 rootFrame.Navigate(new Uri("/UserBalance.xaml", UriKind.Relative));
             }
-            else if (!user.IsLoggedIn && "_0800_Wizard.UserLogin" != ((PhoneApplicationFrame)RootFrame).Content.GetType().ToString() )
+            else if (!user.IsLoggedIn && "_0800_Wizard.UserLogin" != RootFrame.Content.GetType().ToString() )
             {
                 rootFrame.Navigate(new Uri("/UserLogin.xaml", UriKind.Relative));
             }

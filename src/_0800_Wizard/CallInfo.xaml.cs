@@ -270,8 +270,7 @@ namespace _0800_Wizard
                 nav.Append("&adURL=");
                 nav.Append(HttpUtility.UrlEncode(temp_adURL));
 
-                string uri = nav.ToString();
-                this.NavigationService.Navigate(new Uri(uri, UriKind.Relative));
+                this.NavigationService.Navigate(new Uri(nav.ToString(), UriKind.Relative));
 
                 this.InfoWorking.IsOpen = false;
             }

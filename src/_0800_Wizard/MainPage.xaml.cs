@@ -349,8 +349,7 @@ namespace _0800_Wizard
             navUrl.Append(HttpUtility.UrlEncode(url));
 
             // Display advert
-            String navigateTo = navUrl.ToString();
-            this.NavigationService.Navigate(new Uri(navigateTo, UriKind.Relative));
+            this.NavigationService.Navigate(new Uri(navUrl.ToString(), UriKind.Relative));
             this.Working.IsOpen = false;
         }
 

@@ -303,7 +303,7 @@ namespace _0800_Wizard
             var allCalls = this.LoadCalls();
             // Calls stored with ForUserId "0" are returned to every user as well as the user's own
             // calls.
-            var forCurrentUser = allCalls.Select(c => c).Where(c => c.ForUserId == userId || c.ForUserId == "0").ToList();
+            var forCurrentUser = allCalls.Where(c => c.ForUserId == userId || c.ForUserId == "0").ToList();
 
             return forCurrentUser;
         }

@@ -199,7 +199,7 @@ namespace _0800_Wizard
             {
                 // Unsubscribed again in the handler, so repeated failures do not stack up
                 // handlers.
-                service.Closed += (ActivateCancelOrResend_Closed); 
+                service.Closed += ActivateCancelOrResend_Closed;
 
                 List<string> labels = new List<string>();
                 labels.Add("Resend Email");

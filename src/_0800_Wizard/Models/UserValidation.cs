@@ -12,7 +12,7 @@ namespace _0800_Wizard.Models
         {
             // The call counts as validated only when the flag is exactly "1". Null or any other
             // value means not validated.
-            return "1" == this.Validated ? true : false;
+            return "1" == this.Validated;
         }
     }
 }
