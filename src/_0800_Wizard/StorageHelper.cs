@@ -182,7 +182,7 @@ namespace _0800_Wizard
         }
 
         /// <summary>
-        /// Saves the latest balance response.
+        /// Saves the latest stats response.
         /// </summary>
         /// <param name="response">The response.</param>
         public void SaveStatsResponse(StatsGetResponse response)
@@ -215,7 +215,7 @@ namespace _0800_Wizard
         }
 
         /// <summary>
-        /// Gets the latest balance response.
+        /// Gets the latest stats response.
         /// </summary>
         /// <returns>
         /// The <see cref="StatsGetResponse"/>.
@@ -224,7 +224,7 @@ namespace _0800_Wizard
         {
             // Unlike the other loaders this returns null when no response was saved or it fails to
             // parse; callers must check for null.
-            StatsGetResponse balanceResponse = null;
+            StatsGetResponse statsResponse = null;
             TextReader textReader = null;
 
             try
@@ -234,7 +234,7 @@ namespace _0800_Wizard
 
                 textReader = new StreamReader(fileStream);
                 var serializer = new XmlSerializer(typeof(StatsGetResponse));
-                balanceResponse = (StatsGetResponse)serializer.Deserialize(textReader);
+                statsResponse = (StatsGetResponse)serializer.Deserialize(textReader);
 
                 textReader.Close();
             }
@@ -249,7 +249,7 @@ namespace _0800_Wizard
                 }
             }
 
-            return balanceResponse;
+            return statsResponse;
         }
 
         /// <summary>

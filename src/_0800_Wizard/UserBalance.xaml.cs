@@ -172,8 +172,8 @@ namespace _0800_Wizard
                 // Indexed directly, so an OK response without userCanWithdraw, accrueTotal,
                 // accrueCurrent or currentBalance throws here.
                 user.UserCanWithdraw = balanceResponse.Details["userCanWithdraw"];
-                // Optional field. An empty string means no withdrawal is pending, and line 152
-                // relies on that.
+                // Optional field. An empty string means no withdrawal is pending, and the accrued
+                // display below relies on that.
                 user.PendingWithdrawal = balanceResponse.Details.ContainsKey("pendingWithdrawal") ? balanceResponse.Details["pendingWithdrawal"] : String.Empty;
                 StorageHelper.GetInstance().SaveUser(user);
 

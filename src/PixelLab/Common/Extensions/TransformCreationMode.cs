@@ -3,14 +3,12 @@ namespace PixelLab.Common.Extensions
 {
 
     /// <summary>
+    /// Specifies how the transform creation should be done.
     /// Values are powers of two so they can be combined; CreateOrAddAndIgnoreMatrix is 1 | 2 | 8 =
     /// 11 and does not include CombineIntoGroup (4). Default has the same value, so the two names
     /// compare equal.
     /// </summary>
     [Flags]
-    /// <summary>
-    /// Specifies how the transform creation should be done
-    /// </summary>
     public enum TransformCreationMode
     {
         /// <summary>
