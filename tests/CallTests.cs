@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Wizard.Tests
 {
-    /// <summary>The call side against the API server stand-in (J2, J3, J4 logged out, J5, J7).</summary>
+    /// <summary>The call side against the API server stand-in (dial, advert, recent calls logged out, call info, info page).</summary>
     public class CallTests
     {
         private static string Dialled(string shown)

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Wizard.Tests
 {
-    /// <summary>The members' side against the API server stand-in (J8, J9, J10, J11, J4 logged in).</summary>
+    /// <summary>The members' side against the API server stand-in (log in, register, balance, forgotten password, recent calls logged in).</summary>
     public class MemberTests
     {
         private static string LogIn(PhoneSession s, string email, string password, string phone)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Wizard.Tests
 {
-    /// <summary>Starting the app and the jobs that need no API server (J1, J6, J12, J13, J14).</summary>
+    /// <summary>Starting the app and the jobs that need no API server (tutorial, contacts, application bar, error report, copy and paste).</summary>
     public class StartTests
     {
         [Fact]
