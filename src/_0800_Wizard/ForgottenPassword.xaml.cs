@@ -203,7 +203,7 @@ namespace _0800_Wizard
             {
                 this.Working.IsOpen = false;
 
-                MessageBoxResult result = MessageBox.Show("No previous users were found for this app.  We will try and send an email from your device.  Please enter your mobile number into the email.",
+                MessageBox.Show("No previous users were found for this app.  We will try and send an email from your device.  Please enter your mobile number into the email.",
                     "Forgotten Password", MessageBoxButton.OK);
 
                 EmailComposeTask emailComposeTask = new EmailComposeTask();
